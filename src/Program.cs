@@ -1,0 +1,19 @@
+using ShareMessageService;
+using System.ServiceProcess;
+using System.Runtime.CompilerServices;
+namespace ShareMessageService
+{
+    static class Program
+    {
+
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[]
+            {
+                new Service1()
+            };
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}
