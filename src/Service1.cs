@@ -30,7 +30,7 @@ namespace ShareMessageService
            {
                EventLog.WriteEntry("服务启动中...", EventLogEntryType.Information);
 
-               string exePath = Environment.GetCommandLineArgs()[0];
+               string exePath = typeof(Service1).Assembly.Location;
                string appFolder = Path.GetDirectoryName(exePath);
                _resourcesPath = Path.GetDirectoryName(appFolder);
                EventLog.WriteEntry("资源路径: " + _resourcesPath, EventLogEntryType.Information);
