@@ -7,7 +7,6 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace ShareMessageService.Tests
@@ -91,7 +90,9 @@ namespace ShareMessageService.Tests
             Assert.Equal("old", File.ReadAllText(asar));
             Assert.True(WaitFor(() => !Directory.Exists(Path.Combine(resources, "appHotUpdate")), 15));
             Assert.Equal("new", File.ReadAllText(asar));
-            Assert.True(Task.Run(() => onStop.Invoke(service, null)).Wait(20000));
+            var stop = new Thread(() => onStop.Invoke(service, null)) { IsBackground = true };
+            stop.Start();
+            Assert.True(stop.Join(20000));
             Directory.Delete(root, true);
         }
 
