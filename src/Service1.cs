@@ -69,7 +69,7 @@ namespace ShareMessageService
                using (FileStream fs = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
                return false;
            }
-           catch
+           catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32 || (ex.HResult & 0xFFFF) == 33) // 共享冲突或锁定冲突
            {
                return true;
            }
@@ -90,6 +90,7 @@ namespace ShareMessageService
 
                string newAsar = Path.Combine(updateDir, "app.asar");
                string oldAsar = Path.Combine(_resourcesPath, "app.asar");
+               if (!File.Exists(newAsar) || IsFileLocked(newAsar)) return; // 新文件未到齐或仍在写入，等下次再处理
 
                if (File.Exists(oldAsar) && IsFileLocked(oldAsar))
                {

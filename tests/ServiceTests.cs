@@ -71,24 +71,36 @@ namespace ShareMessageService.Tests
         }
 
         [Fact]
-        public void UpdateWaitsWhileAppAsarIsLockedAndAppliesAfterRelease()
+        public void UpdateWaitsForNewFileAndWhileAppAsarIsLockedAndAppliesAfterRelease()
         {
             string root = MakeLayout(out string resources);
-            DropUpdate(resources);
+            string updateDir = Path.Combine(resources, "appHotUpdate");
+            Directory.CreateDirectory(updateDir);
             // The copy in the layout, so that its resources folder is <temp>/resources.
             var service = (ServiceBase)Assembly.LoadFile(Path.Combine(resources, "service", "ShareMessageService.exe"))
                 .CreateInstance("ShareMessageService.Service1");
             MethodInfo onStart = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
             MethodInfo onStop = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
             string asar = Path.Combine(resources, "app.asar");
+            // Checks run at about 0, 10, 20 and 30 s: the folder without its file, the file still being written,
+            // app.asar locked, then all released.
+            onStart.Invoke(service, new object[] { new string[0] });
+            Thread.Sleep(3000);
+            Assert.Equal("old", File.ReadAllText(asar));
+            using (var writing = new StreamWriter(File.Create(Path.Combine(updateDir, "app.asar"))))
+            {
+                writing.Write("new");
+                writing.Flush();
+                Thread.Sleep(10000);
+                Assert.Equal("old", File.ReadAllText(asar));
+            }
             using (File.Open(asar, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                onStart.Invoke(service, new object[] { new string[0] });
-                Thread.Sleep(3000);
-                Assert.True(Directory.Exists(Path.Combine(resources, "appHotUpdate")));
+                Thread.Sleep(10000);
+                Assert.True(Directory.Exists(updateDir));
             }
             Assert.Equal("old", File.ReadAllText(asar));
-            Assert.True(WaitFor(() => !Directory.Exists(Path.Combine(resources, "appHotUpdate")), 15));
+            Assert.True(WaitFor(() => !Directory.Exists(updateDir), 15));
             Assert.Equal("new", File.ReadAllText(asar));
             var stop = new Thread(() => onStop.Invoke(service, null)) { IsBackground = true };
             stop.Start();
