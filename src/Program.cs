@@ -1,6 +1,4 @@
-using ShareMessageService;
 using System.ServiceProcess;
-using System.Runtime.CompilerServices;
 namespace ShareMessageService
 {
     static class Program

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Configuration.Install;
 using System.ServiceProcess;
-using System.Runtime.CompilerServices;
 using System.ComponentModel;
 namespace ShareMessageService
 {

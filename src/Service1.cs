@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
-using Timer = System.Timers.Timer;
 namespace ShareMessageService
 {
    public class Service1 : ServiceBase
