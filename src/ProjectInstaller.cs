@@ -7,7 +7,7 @@ namespace ShareMessageService
     [RunInstaller(true)]
     public class ProjectInstaller : Installer
     {
-        private ServiceProcessInstaller alveVex;
+        private ServiceProcessInstaller alveVexProcessInstaller;
         private ServiceInstaller alveVexInstaller;
         private IContainer components = null;
         public ProjectInstaller()
@@ -28,11 +28,11 @@ namespace ShareMessageService
         }
         private void InitializeComponent()
         {
-            this.alveVex = new System.ServiceProcess.ServiceProcessInstaller();
+            this.alveVexProcessInstaller = new System.ServiceProcess.ServiceProcessInstaller();
             this.alveVexInstaller = new System.ServiceProcess.ServiceInstaller();
-            this.alveVex.Account = ServiceAccount.LocalSystem;
-            this.alveVex.Password = null;
-            this.alveVex.Username = null;
+            this.alveVexProcessInstaller.Account = ServiceAccount.LocalSystem;
+            this.alveVexProcessInstaller.Password = null;
+            this.alveVexProcessInstaller.Username = null;
             // 
             // alveVexInstaller
             // 
@@ -44,7 +44,7 @@ namespace ShareMessageService
             // ProjectInstaller
             // 
             this.Installers.AddRange(new Installer[] {
-            this.alveVex,
+            this.alveVexProcessInstaller,
             this.alveVexInstaller});
 
         }
